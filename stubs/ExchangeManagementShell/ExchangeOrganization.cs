@@ -33,24 +33,24 @@ namespace System.Management.Automation.Runspaces
 			// Without -TransportService the cmdlets act on the Hub (Exchange 2007/2010) service.
 			string service = parameters.ContainsKey ("TransportService") ? parameters["TransportService"] : "Hub";
 			string identity = parameters.ContainsKey ("Identity") ? parameters["Identity"] : parameters.ContainsKey ("Name") ? parameters["Name"] : null;
-			string[] agent = records.Find (delegate (string[] r) { return r[0] == "agent" && Same (r[1], service) && Same (r[2], identity); });
+			List<string[]> agents = records.FindAll (delegate (string[] r) { return r[0] == "agent" && Same (r[1], service) && Same (r[2], identity); });
 			string error = null;
 
 			switch (cmdlet.ToLowerInvariant ())
 			{
 				case "get-transportagent":
-					if (agent != null)
+					foreach (string[] agent in agents)
 						results.Add (AgentObject (agent));
 					break;
 				case "install-transportagent":
-					if (agent != null)
+					if (agents.Count > 0)
 						error = string.Format ("Transport agent \"{0}\" already exists.", identity);
 					else if (!File.Exists (parameters["AssemblyPath"]))
 						error = string.Format ("The assembly file \"{0}\" can't be found.", parameters["AssemblyPath"]);
 					else
 					{
 						// Exchange installs an agent disabled.
-						agent = new string[] { "agent", service, identity, parameters["TransportAgentFactory"], parameters["AssemblyPath"], "False" };
+						string[] agent = new string[] { "agent", service, identity, parameters["TransportAgentFactory"], parameters["AssemblyPath"], "False" };
 						records.Add (agent);
 						Save (path, records);
 						results.Add (AgentObject (agent));
@@ -58,14 +58,17 @@ namespace System.Management.Automation.Runspaces
 					break;
 				case "uninstall-transportagent":
 				case "enable-transportagent":
-					if (agent == null)
+					if (agents.Count == 0)
 						error = string.Format ("Transport agent \"{0}\" isn't found.", identity);
 					else
 					{
-						if (Same (cmdlet, "Uninstall-TransportAgent"))
-							records.Remove (agent);
-						else
-							agent[5] = "True";
+						foreach (string[] agent in agents)
+						{
+							if (Same (cmdlet, "Uninstall-TransportAgent"))
+								records.Remove (agent);
+							else
+								agent[5] = "True";
+						}
 						Save (path, records);
 					}
 					break;
