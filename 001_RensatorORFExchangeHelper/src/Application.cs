@@ -197,23 +197,21 @@ namespace Rensator.ORF.ExchangeHelper
             // part of the message on failure
             string errorMessage = string.Empty;
 
-            // If the agent already exists in the scope, nothing is installed or enabled. An
-            // existing disabled agent stays disabled, yet the call still reports success and the
-            // caller marks the service for restart.
+            // If the agent already exists in the scope, it is not installed again, but it is
+            // enabled all the same.
             try
             {   // see if the transport agent is already installed
                 TransportAgentProperties agentProps;
                 if (!psInterface.GetTransportAgent(identity, out agentProps,
                     scope))
                 {   // install the transport agent
-                    // Enabling runs only after a successful install. If enabling throws, the agent
-                    // stays installed but disabled, and the error is returned.
                     psInterface.InstallTransportAgent(identity, assemblyFileSpec,
                         factoryName, scope);
-
-                    // enable the agent
-                    psInterface.EnableTransportAgent(identity, scope);
                 }
+
+                // enable the agent; if enabling throws, the agent stays installed but disabled,
+                // and the error is returned.
+                psInterface.EnableTransportAgent(identity, scope);
             }
             catch (ExchangePowerShellInterfaceError ex)
             {
@@ -513,8 +511,8 @@ namespace Rensator.ORF.ExchangeHelper
             out string              errorMessage,
             out ExchangeService     serviceToBeRestarted)
         {   // no Exchange service is yet to be restarted                        
-            // The SMTP receive steps below are not gated on one another. The routing step runs
-            // only when the last receive step returned no error.
+            // Each later step runs only if errorMessage is still empty, so uninstallation stops
+            // at the first failure, as in InstallORFAgent.
             serviceToBeRestarted = ExchangeService.None;
 
             // attempt to uninstall the SMTP receive agent
@@ -533,7 +531,7 @@ namespace Rensator.ORF.ExchangeHelper
             }
 
             // For CAS and Hybrid, the front-end agent is removed first. On Hybrid the hub removal
-            // follows, and its result replaces errorMessage.
+            // follows only if that succeeded.
             if (exchange2013InstallationType ==
                 Exchange2013InstallationType.ClientAccessServerRole
                 ||
@@ -551,12 +549,12 @@ namespace Rensator.ORF.ExchangeHelper
                      ExchangeService.FrontEndTransport);
             }
 
-            if (
+            if (errorMessage == string.Empty && (
                 exchange2013InstallationType ==
                 Exchange2013InstallationType.MailboxServerRole ||
                 exchange2013InstallationType ==
                 Exchange2013InstallationType.Hybrid
-               )
+               ))
             {   // Exchange 2013 mailbox or hybrid server role
                 // uninstall SMTP receive agent from Hub Transport
                 errorMessage = UninstallAgent(

@@ -59,9 +59,8 @@ namespace Rensator.ORF.ExchangeHelper
 		{
 			string errorMessage = string.Empty;
 
-			// The working directory is passed as the agent assembly path, not the executable's
-			// folder, so the result depends on where the tool is started.
-			string assemblyPath = Directory.GetCurrentDirectory ();
+			// The agent binaries lie beside the executable, wherever the tool is started from.
+			string assemblyPath = Path.GetDirectoryName (System.Reflection.Assembly.GetExecutingAssembly ().Location);
 			try
 			{
 				using (Application app = new Application ())

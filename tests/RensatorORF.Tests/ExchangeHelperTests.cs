@@ -100,6 +100,41 @@ namespace Rensator.ORF.Tests
 		}
 
 		[Fact]
+		public void InstallRegistersTheBinariesBesideTheHelperWhereverItIsStarted ()
+		{
+			using (TestServer server = TestServer.Exchange ("Mailbox"))
+			{
+				var install = server.Run ("orfmexhelper4.exe", "-i -o", workingDirectory: server.Dir);
+				Assert.Equal (0, install.ExitCode);
+				Assert.Equal (new[] { Agent ("Hub|Receive|orftagent15.dll", true), Agent ("Hub|Routing|orftagent15.dll", true) }, File.ReadAllLines (server.Organization));
+			}
+		}
+
+		[Fact]
+		public void InstallEnablesAnAgentThatIsInstalledButDisabled ()
+		{
+			using (TestServer server = TestServer.Exchange ("2010", Agent ("Hub|Receive|orftagent.dll", false), Agent ("Hub|Routing|orftagent.dll", true)))
+			{
+				Assert.Equal (0, server.Run ("orfmexhelper2.exe", "-i").ExitCode);
+				Assert.Equal (Receive + "\r\nInstalled\r\nEnabled\r\n" + Routing + "\r\nInstalled\r\nEnabled", TestServer.Decode (server.Run ("orfmexhelper2.exe", "-s -o").Output));
+			}
+		}
+
+		[Fact]
+		public void HybridUninstallStopsAtAFailedFrontEndRemoval ()
+		{
+			// Two front-end agents of one identity make its removal fail.
+			string[] organization = { Agent ("FrontEnd|Receive|orftagent15.dll", true), Agent ("FrontEnd|Receive|orftagent15.dll", true), Agent ("Hub|Receive|orftagent15.dll", true), Agent ("Hub|Routing|orftagent15.dll", true) };
+			using (TestServer server = TestServer.Exchange ("Hybrid", organization))
+			{
+				var uninstall = server.Run ("orfmexhelper4.exe", "-u");
+				Assert.Equal (255, uninstall.ExitCode);
+				Assert.StartsWith ("ERROR: Could not uninstall the \"" + Receive + "\" transport agent.\r\nMore than one transport agents", uninstall.Output);
+				Assert.Equal (organization, File.ReadAllLines (server.Organization));
+			}
+		}
+
+		[Fact]
 		public void UninstallForOrfPrintsNothingAndLeavesOtherAgents ()
 		{
 			const string other = "agent|Hub|Other Agent|Other.AgentFactory|/opt/other.dll|True";
