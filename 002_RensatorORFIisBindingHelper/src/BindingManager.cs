@@ -141,6 +141,23 @@ namespace Rensator.ORF.IisBindingHelper
     } // RemoveBindings
 
     /// <summary>
+    /// Adds one enabled binding of this manager's sink to the collection, with the rule and
+    /// priority as its source properties, and saves it.
+    /// </summary>
+    private void CreateBinding(IEventBindings bindings, string displayName, string rule, int priority)
+    {
+      IEventBinding binding = bindings.Add(string.Empty);
+      binding.DisplayName = displayName;
+      binding.SinkClass = smtpModuleProgID;
+      binding.Enabled = true;
+      object ruleValue = rule;
+      binding.SourceProperties.Add("Rule", ref ruleValue);
+      object priorityValue = priority;
+      binding.SourceProperties.Add("Priority", ref priorityValue);
+      binding.Save();
+    } // CreateBinding
+
+    /// <summary>
     /// Resets the cached IIS bindings to match the databsae
     /// </summary>
     public void Refresh()
