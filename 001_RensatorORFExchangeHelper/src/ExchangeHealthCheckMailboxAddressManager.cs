@@ -88,9 +88,10 @@ namespace Rensator.ORF.ExchangeHelper
             if (typeKey != null)
             {   // update the mailbox addresses
                 // The whole stored list is replaced; an empty list writes an empty multi-string
-                // value.
-                typeKey.SetValue(REGISTRY_VALUE_ADDRESSES, addresses.ToArray(),
-                    RegistryValueKind.MultiString);
+                // value. The key is closed afterwards, also when SetValue throws.
+                using (typeKey)
+                    typeKey.SetValue(REGISTRY_VALUE_ADDRESSES, addresses.ToArray(),
+                        RegistryValueKind.MultiString);
             }
             else
             {   // report a failure to update the mailbox addresses
