@@ -19,13 +19,13 @@ namespace Rensator.ORF.ExchangeHelperProxy
     class Program
     {
         /// <summary>
-        /// Quotes only when the text holds a space or the quote char, doubling embedded quotes.
-        /// Example: a"b becomes "a""b", and x y becomes "x y". Other whitespace such as tabs is
-        /// left unquoted.
+        /// Quotes only when the text is empty or holds a space or the quote char, doubling embedded
+        /// quotes. Example: a"b becomes "a""b", x y becomes "x y", and an empty text becomes "".
+        /// Other whitespace such as tabs is left unquoted.
         /// </summary>
         static string QuotedStr(string strText, char chQuote = '"')
         {
-            if (((strText.IndexOf(chQuote) < 0) && (strText.IndexOf(' ') < 0)))
+            if (((strText.Length > 0) && (strText.IndexOf(chQuote) < 0) && (strText.IndexOf(' ') < 0)))
                 return strText;
 
             return (new StringBuilder(strText))
