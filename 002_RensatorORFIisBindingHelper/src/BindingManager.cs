@@ -89,29 +89,35 @@ namespace Rensator.ORF.IisBindingHelper
     {
       servers.Clear();
       SmtpVirtualServer server = null;
-      DirectoryEntry root = new DirectoryEntry("IIS://localhost/smtpsvc");
-      foreach (DirectoryEntry entry in root.Children)
+      // The root and each child hold directory service handles; both are released here.
+      using (DirectoryEntry root = new DirectoryEntry("IIS://localhost/smtpsvc"))
       {
-        if (entry.SchemaClassName.Equals("IisSmtpServer", StringComparison.OrdinalIgnoreCase))
+        foreach (DirectoryEntry entry in root.Children)
         {
-          server = new SmtpVirtualServer();
-          // The metabase key of a virtual server is its numeric ID, so a non-numeric name throws
-          // here.
-          server.ID = int.Parse(entry.Name);
-          if (entry.Properties.Contains("ServerComment"))
+          using (entry)
           {
-              server.Name = entry.Properties["ServerComment"].Value.ToString();
-          }
+            if (entry.SchemaClassName.Equals("IisSmtpServer", StringComparison.OrdinalIgnoreCase))
+            {
+              server = new SmtpVirtualServer();
+              // The metabase key of a virtual server is its numeric ID, so a non-numeric name throws
+              // here.
+              server.ID = int.Parse(entry.Name);
+              if (entry.Properties.Contains("ServerComment"))
+              {
+                  server.Name = entry.Properties["ServerComment"].Value.ToString();
+              }
 
-          // Name starts as empty, so a missing or blank ServerComment falls back to a generated
-          // label.
-          if (server.Name.Length == 0)
-          {
-            server.Name = string.Format("[SMTP Virtual Server #{0}]", server.ID);
-          }
+              // Name starts as empty, so a missing or blank ServerComment falls back to a generated
+              // label.
+              if (server.Name.Length == 0)
+              {
+                server.Name = string.Format("[SMTP Virtual Server #{0}]", server.ID);
+              }
 
-          GetBindingStatusForServer(server);
-          servers.Add(server);
+              GetBindingStatusForServer(server);
+              servers.Add(server);
+            }
+          }
         }
       }
     } // GetSmtpVirtualServers

@@ -7,7 +7,7 @@ using Rensator.Interop.SEO;
 
 namespace System.DirectoryServices
 {
-	public class DirectoryEntry
+	public class DirectoryEntry : IDisposable
 	{
 		private readonly string name;
 		private readonly string schemaClassName;
@@ -56,6 +56,11 @@ namespace System.DirectoryServices
 				}
 				return children;
 			}
+		}
+
+		// The state file is read whole and closed again, so an entry holds nothing to release.
+		public void Dispose ()
+		{
 		}
 	}
 
