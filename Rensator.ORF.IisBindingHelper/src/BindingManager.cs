@@ -44,10 +44,10 @@ namespace Rensator.ORF.IisBindingHelper
       CEventManager eventManager = new CEventManagerClass();
       object eventSourceID = SEOConstants.GUID_SMTPSOURCETYPE;
       IEventSourceType sourceType = eventManager.SourceTypes.Item(ref eventSourceID);
-      CEventUtil eventUitl = new CEventUtilClass();
+      CEventUtil eventUtil = new CEventUtilClass();
       // Server 1 maps to the source GUID indexed with 1; a server ID with no source makes the
       // lookup throw, and the exception reaches the caller.
-      object eventNameIdx = eventUitl.GetIndexedGUID(SEOConstants.GUID_SMTPSOURCE, serverID);
+      object eventNameIdx = eventUtil.GetIndexedGUID(SEOConstants.GUID_SMTPSOURCE, serverID);
       IEventSource eventSource = sourceType.Sources.Item(ref eventNameIdx);
       CEventBindingManager bindingManager = eventSource.GetBindingManager();
       return bindingManager.get_Bindings(eventTypeGuid);
@@ -179,8 +179,8 @@ namespace Rensator.ORF.IisBindingHelper
       // Inbound messages do hit sink before they are delivered to ...\Queues folder but EOD hits sink after message was aleady delivered.
       // This means that in order to stop incoming message I need to hit RCPT and EOD event.
       IEventBindings bindings = GetBindingsForEventType(serverID, SEOConstants.CATID_SMTPINBOUNDCOMMAND);
-      CreateBinding(bindings, BindingManagerConstants.SmtpModuleBindingDisplayNameRcpt, BindingManagerConstants.SmtpModuleBindingRuleRcpt, BindingManagerConstants.SmtpModuleDefaultBindingPrority);
-      CreateBinding(bindings, BindingManagerConstants.SmtpModuleBindingDisplayNameEod, BindingManagerConstants.SmtpModuleBindingRuleEod, BindingManagerConstants.SmtpModuleDefaultBindingPrority);
+      CreateBinding(bindings, BindingManagerConstants.SmtpModuleBindingDisplayNameRcpt, BindingManagerConstants.SmtpModuleBindingRuleRcpt, BindingManagerConstants.SmtpModuleDefaultBindingPriority);
+      CreateBinding(bindings, BindingManagerConstants.SmtpModuleBindingDisplayNameEod, BindingManagerConstants.SmtpModuleBindingRuleEod, BindingManagerConstants.SmtpModuleDefaultBindingPriority);
 
       // Updates the cached flag directly; a server missing from the cache triggers a full reload
       // instead.
@@ -198,7 +198,7 @@ namespace Rensator.ORF.IisBindingHelper
     public void OutboundBindToServer(int serverID)
     {
       IEventBindings bindings = GetBindingsForEventType(serverID, SEOConstants.CATID_SMTPOUTBOUNDCOMMAND);
-      CreateBinding(bindings, BindingManagerConstants.SmtpModuleBindingDisplayNameOutbound, BindingManagerConstants.SmtpModuleBindingRuleOutbound, BindingManagerConstants.SmtpModuleDefaultBindingPrority);
+      CreateBinding(bindings, BindingManagerConstants.SmtpModuleBindingDisplayNameOutbound, BindingManagerConstants.SmtpModuleBindingRuleOutbound, BindingManagerConstants.SmtpModuleDefaultBindingPriority);
 
       SmtpVirtualServer server = GetSmtpVirtualServerByID(serverID);
       if (server != null)

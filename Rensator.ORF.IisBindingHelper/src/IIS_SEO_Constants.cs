@@ -33,6 +33,6 @@ namespace Rensator.ORF.IisBindingHelper
     /// <summary>
     /// Higher numbers run later, so other sinks on the same event see the message first.
     /// </summary>
-    public static readonly int SmtpModuleDefaultBindingPrority = 24574; // In other words, almost last (but not the last)
+    public static readonly int SmtpModuleDefaultBindingPriority = 24574; // In other words, almost last (but not the last)
   }
 }
