@@ -141,7 +141,7 @@ namespace Rensator.ORF.IisBindingHelper
 
       foreach (string id in bindingIDs)
       {
-        object bindingID = (object)id;
+        object bindingID = id;
         bindings.Remove(ref bindingID);
       }
     } // RemoveBindings

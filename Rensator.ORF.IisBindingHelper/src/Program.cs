@@ -39,7 +39,7 @@ namespace Rensator.ORF.IisBindingHelper
       foreach (SmtpVirtualServer server in bindingManager.Servers)
       {
         builder.AppendLine(server.ID.ToString());
-        builder.AppendLine(server.Name.ToString());
+        builder.AppendLine(server.Name);
         builder.AppendLine((server.BoundsForInbound ? "Yes" : "No"));
         builder.AppendLine((server.BoundsForOutbound ? "Yes" : "No"));
       }
