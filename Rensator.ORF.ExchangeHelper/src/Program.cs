@@ -473,7 +473,7 @@ namespace Rensator.ORF.ExchangeHelper
 		{
 			// Help leaves the exit code at 0. Any action not handled in the switch also leaves it
 			// at 0.
-			Environment.ExitCode = 0;
+			Environment.ExitCode = (int)ToolExitCodes.Ok;
 
 			try
 			{
